@@ -1,0 +1,9 @@
+namespace Nano.BasicTypes.EdsCalibration
+{
+    /// <summary>
+    ///     The spread of a single measured peak.
+    /// </summary>
+    public class SinglePeakSpread
+    {
+    }
+}
