@@ -24,7 +24,7 @@ namespace Nano.SpectrumProcessing.Example
             var model = new PolynomialPeakSpreadModel(null, new List<SinglePeakSpread>(), curveFitFactory, elementModel, mineralModel);
 
             Console.WriteLine($"R2Error: {model.R2Error:F6}");
-            foreach (var energy in new[] { 1.0, 5.0, 10.0 })
+            foreach (var energy in energies)
             {
                 Console.WriteLine($"blur sigma at {energy} keV: {model.PeakSpreadCoefficients.ComputeValue(energy):F4} keV");
             }
