@@ -591,17 +591,16 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
 
 
-                // Too narrow create a new array which is just a copy of the part of the spectrum we were convolving against.
+                // Too narrow: copy this channel's count unchanged.
 
                 if (System.Math.Abs(standardDeviationForCurrentEnergy) < 1e-50)
 
                 {
 
-                    // Once any channel's sigma is effectively zero, the result is the unblurred
-                    // input for every channel, including channels already computed.
-                    Array.Copy(y.ToArray(), blurred, y.Count);
+                    // A channel whose sigma is effectively zero keeps its unblurred count.
+                    blurred[i] = y[i];
 
-                    return blurred;
+                    continue;
 
                 }
 

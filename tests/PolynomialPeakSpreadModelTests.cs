@@ -111,6 +111,11 @@ namespace Nano.SpectrumProcessing.Tests
 
             Assert.Equal(System.Math.Exp(-0.5), counts[51] / (double)counts[50], 4);
             Assert.Equal(System.Math.Exp(-2.0), counts[48] / (double)counts[50], 4);
+
+            // A sigma of zero at one channel (0 keV, channel 2) does not stop the other channels blurring.
+            var zeroAtOrigin = new PolynomialPeakSpreadModel(new CurveFitModel(e => 0.02 * e, new[] { 0.0, 1.0 }, new[] { 0.0, 0.02 }));
+            var partlyBlurred = zeroAtOrigin.ApplyCalibrationToSpectra(new Dictionary<int, ISpectrum> { [1] = SpectrumWithPeak(50, 1000000) })[1].ChannelCounts;
+            Assert.InRange(partlyBlurred[50], 1, 999999);
         }
 
         [Fact]
