@@ -597,7 +597,6 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
                 {
 
-                    // A channel whose sigma is effectively zero keeps its unblurred count.
                     blurred[i] = y[i];
 
                     continue;
