@@ -284,11 +284,11 @@ namespace Nano.SpectrumProcessing.PeakAlignment
                 // weights high-count points more. The closed form is gain = Σ r² g r / Σ r² g². If
                 // every product r*g is zero, the denominator is 0 and the division gives NaN or
                 // infinity.
-                var temp = reference[i] * reference[i];
+                var referenceSquared = reference[i] * reference[i];
 
-                denominator += generated[i] * temp * generated[i];
+                denominator += generated[i] * referenceSquared * generated[i];
 
-                numerator += generated[i] * temp * reference[i];
+                numerator += generated[i] * referenceSquared * reference[i];
 
             }
 
@@ -520,9 +520,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
             var gaussianKernel = new double[GaussianKernelFilterLength];
 
-            // This holds the full kernel length (21), not half of it. The centring offset below
-            // divides it by two.
-            int halfGaussianKernelFilterLength = gaussianKernel.Length;
+            int gaussianKernelLength = gaussianKernel.Length;
 
 
 
@@ -567,9 +565,9 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
 
 
-            // Compute the sampling frequency.
+            // Compute the sampling interval.
 
-            double samplingFrequency = x[1].Value - x[0].Value; // equivalent to the channel resolution. (i.e. .02)
+            double samplingInterval = x[1].Value - x[0].Value; // equivalent to the channel resolution. (i.e. .02)
 
 
 
@@ -614,7 +612,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
                     // Sigma starts as NaN, and NaN never compares equal, so the kernel is always
                     // built on the first channel. After that it is rebuilt only when the
                     // energy-dependent sigma changes.
-                    PopulateGaussianCoefficients(samplingFrequency, standardDeviationForCurrentEnergy, gaussianKernel);
+                    PopulateGaussianCoefficients(samplingInterval, standardDeviationForCurrentEnergy, gaussianKernel);
 
 
 
@@ -632,14 +630,14 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
                 // at midway point, point increments by y value, weighted by t to account for blurring.
 
-                for (int t = 0; t < halfGaussianKernelFilterLength; t++)
+                for (int t = 0; t < gaussianKernelLength; t++)
 
                 {
 
                     // The kernel is centred on channel i, so with 21 taps t = 0 maps to i - 10 and
                     // t = 20 maps to i + 10. Taps falling outside the spectrum are dropped, so
                     // near both ends the weights used sum to less than 1 and counts there shrink.
-                    int k = (i + t) - (halfGaussianKernelFilterLength / 2); // values in array for specific t.
+                    int k = (i + t) - (gaussianKernelLength / 2); // values in array for specific t.
 
                     if ((k >= 0) && (k < y.Count))
 
@@ -769,13 +767,13 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
         {
 
-            int halfGaussianKernelFilterLength = gaussianKernel.Length;
+            int gaussianKernelLength = gaussianKernel.Length;
 
             double sum = 0.0;
 
             // Taps sit at offsets -10 to +10 times the channel width. With 0.02 keV channels the
             // kernel spans ±0.2 keV.
-            for (int k = 0; k < halfGaussianKernelFilterLength; k++)
+            for (int k = 0; k < gaussianKernelLength; k++)
 
             {
 
@@ -783,7 +781,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
                 // kernel length divided by two.
 
-                double sample = Gaussian((k - (halfGaussianKernelFilterLength / 2)) * xScale, 1.0, 0.0, sigma);
+                double sample = Gaussian((k - (gaussianKernelLength / 2)) * xScale, 1.0, 0.0, sigma);
 
                 gaussianKernel[k] = sample;
 
@@ -793,7 +791,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
 
 
-            for (int k = 0; k < halfGaussianKernelFilterLength; k++)
+            for (int k = 0; k < gaussianKernelLength; k++)
 
             {
 
@@ -851,11 +849,11 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
             // The grid runs over indices -50 to 50 inclusive, which is 101 points. At 0.02 keV per
             // step this covers -1.0 to +1.0 keV, symmetric around zero.
-            int startEnergyKvX100 = (int)System.Math.Round(-50 * 1.0);
+            int startEnergyStep = (int)System.Math.Round(-50 * 1.0);
 
-            int endEnergyKvX100 = (int)System.Math.Round(50 * 1.0);
+            int endEnergyStep = (int)System.Math.Round(50 * 1.0);
 
-            for (int i = startEnergyKvX100; i <= endEnergyKvX100; i++)
+            for (int i = startEnergyStep; i <= endEnergyStep; i++)
 
             {
 
