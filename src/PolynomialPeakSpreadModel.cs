@@ -48,7 +48,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
         private const double ModelledChannelResolution = 0.02;
 
-        private const uint HalfGaussianFilterLenth = 10u;
+        private const uint HalfGaussianFilterLength = 10u;
 
         private const int GaussianKernelFilterLength = 21;
 
@@ -136,7 +136,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
             // The order matters. The raw sigmas must exist before the fit, and R2 comes from the
             // fitted model.
-            this.RawGaussinStandardDeviationsToFit = this.ComputeStandardDeviatioForBlurringGaussianPeakToMatchMeasurements();
+            this.RawGaussinStandardDeviationsToFit = this.ComputeStandardDeviationForBlurringGaussianPeakToMatchMeasurements();
 
             this.PeakSpreadCoefficients = this.ComputePeakSpreadCoefficients(this.RawGaussinStandardDeviationsToFit);
 
@@ -184,7 +184,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
         /// <returns></returns>
 
-        private SortedDictionary<VoltageKv, double> ComputeStandardDeviatioForBlurringGaussianPeakToMatchMeasurements()
+        private SortedDictionary<VoltageKv, double> ComputeStandardDeviationForBlurringGaussianPeakToMatchMeasurements()
 
         {
 
@@ -264,7 +264,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
 
 
-        private static double FindGainFromMeasredGaussianToBlurredGaussian(IList<double> reference, IList<double> generated)
+        private static double FindGainFromMeasuredGaussianToBlurredGaussian(IList<double> reference, IList<double> generated)
 
         {
 
@@ -332,10 +332,10 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
             var xEnergies = rawGainDeviationFit.Select(kvp => kvp.Key.Value).ToArray();
 
-            var guassianStdDeviationGains = rawGainDeviationFit.Values.ToArray();
+            var gaussianStdDeviationGains = rawGainDeviationFit.Values.ToArray();
 
             // This fits a degree-6 polynomial of gain against energy.
-            return this.CurveFitFactory.ComputePolynomialFitToXY(xEnergies, guassianStdDeviationGains, 6, null);
+            return this.CurveFitFactory.ComputePolynomialFitToXY(xEnergies, gaussianStdDeviationGains, 6, null);
 
         }
 
