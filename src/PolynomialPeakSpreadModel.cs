@@ -256,9 +256,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
             // Gaussian variances add under convolution, so the blur needed is the square root of
             // the difference of the two variances. For example, a mineral sigma of 0.08 and an
             // element sigma of 0.06 give sqrt(0.0064 - 0.0036) ≈ 0.053.
-            var spreadRequired = System.Math.Sqrt((mineralStandardDeviation * mineralStandardDeviation) - (elementStandardDeviation * elementStandardDeviation));
-
-            return spreadRequired;
+            return System.Math.Sqrt((mineralStandardDeviation * mineralStandardDeviation) - (elementStandardDeviation * elementStandardDeviation));
 
         }
 
@@ -849,9 +847,9 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
             // The grid runs over indices -50 to 50 inclusive, which is 101 points. At 0.02 keV per
             // step this covers -1.0 to +1.0 keV, symmetric around zero.
-            int startEnergyStep = (int)System.Math.Round(-50 * 1.0);
+            int startEnergyStep = (int)System.Math.Round(-ModelledPeakMax / ModelledChannelResolution);
 
-            int endEnergyStep = (int)System.Math.Round(50 * 1.0);
+            int endEnergyStep = (int)System.Math.Round(ModelledPeakMax / ModelledChannelResolution);
 
             for (int i = startEnergyStep; i <= endEnergyStep; i++)
 
