@@ -775,7 +775,7 @@ namespace Nano.SpectrumProcessing.PeakAlignment
 
             {
 
-                // Gaussian function value is sample frequency times t minus the
+                // Gaussian function value is the sampling interval times k minus the
 
                 // kernel length divided by two.
 
